@@ -14,6 +14,8 @@ using Il2Cpp;
 using Il2CppActiveRagdoll;
 using Il2CppDinoFracture;
 
+[assembly: MelonInfo(typeof(Telekinesis.Core), "Telekinesis", "1.0.0", "Telekinesis")]
+
 namespace Telekinesis
 {
     public class Core : MelonMod
