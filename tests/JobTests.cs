@@ -24,9 +24,7 @@ namespace Telekinesis.Tests
         [Fact]
         public void Settings_EditedValuesAreUsedAtNextStart()
         {
-            Start();
-            File.WriteAllText(Settings, File.ReadAllText(Settings).Replace("Range = 14.0", "Range = 20.0").Replace("HoldDistance = 1.4", "HoldDistance = 3.0")
-                .Replace("Stiffness = 14.0", "Stiffness = 3.0").Replace("ThrowForce = 26.0", "ThrowForce = 50.0").Replace("StickDistance = true", "StickDistance = false"));
+            WriteSettings("Range = 20.0\nHoldDistance = 3.0\nStiffness = 3.0\nThrowForce = 50.0\nStickDistance = false");
             Start();
             Run("enemy A 0 0 18", "look 0 -0.02 1", "aim left 0 0 1", "press left grip", "stick left 1", "wait 200");
             Assert.Contains("grab left A parts=5", Log);

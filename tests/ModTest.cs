@@ -32,7 +32,7 @@ namespace Telekinesis.Tests
 
         protected ModTest()
         {
-            foreach (Transform t in Object.FindObjectsOfType<Transform>().ToArray()) Object.Destroy(t.gameObject);
+            foreach (Transform t in Object.FindObjectsOfType<Transform>()) Object.Destroy(t.gameObject);
             File.Delete(LogPath);
             Time.time = 0f;
             foreach (string dir in new[] { "UserData", "Mods" })
@@ -53,6 +53,12 @@ namespace Telekinesis.Tests
         protected static Rigidbody[] Parts(string name) => Enemy(name).GetComponentsInChildren<Rigidbody>().Where(r => r.name != "Weapon").ToArray();
 
         protected static int Spheres => Object.FindObjectsOfType<Renderer>().Length;
+
+        protected static void WriteSettings(string entries)
+        {
+            Directory.CreateDirectory("UserData");
+            File.WriteAllText(Settings, "[Telekinesis]\n" + entries + "\n");
+        }
 
         protected static void WriteSound(string file, bool wave)
         {

@@ -1,4 +1,3 @@
-using System.IO;
 using Il2CppHurricaneVR.Framework.Shared;
 using UnityEngine;
 using Xunit;
@@ -11,8 +10,7 @@ namespace Telekinesis.Tests
         [Fact]
         public void Settings_DisabledModStaysIdle()
         {
-            Directory.CreateDirectory("UserData");
-            File.WriteAllText(Settings, "[Telekinesis]\nEnabled = false\n");
+            WriteSettings("Enabled = false");
             Start();
             Run(GrabAhead);
             Run("wait 10");
