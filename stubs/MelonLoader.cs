@@ -21,16 +21,10 @@ namespace MelonLoader
     public class MelonInfoAttribute : Attribute
     {
         public readonly Type SystemType;
-        public readonly string Name;
-        public readonly string Version;
-        public readonly string Author;
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
-            Name = name;
-            Version = version;
-            Author = author;
         }
     }
 

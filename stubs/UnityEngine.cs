@@ -11,9 +11,9 @@ namespace UnityEngine
 {
     public enum PrimitiveType { Sphere }
 
-    public enum StereoTargetEyeMask { None, Left, Right, Both }
+    public enum StereoTargetEyeMask { None, Both }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct Vector2
     {
@@ -329,10 +329,7 @@ namespace UnityEngine
     {
         public Color color;
 
-        public Material(Shader shader)
-        {
-            name = shader.name;
-        }
+        public Material(Shader shader) { }
     }
 
     public class Camera : Component
@@ -345,7 +342,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public Vector3 point;
         public Vector3 normal;
         public float distance;
     }
@@ -384,7 +380,7 @@ namespace UnityEngine
                 float t = -b - MathF.Sqrt(b * b - q);
                 if (t < 0f || t > maxDistance || (hitInfo.collider != null && t >= hitInfo.distance)) continue;
                 Vector3 p = origin + d * t;
-                hitInfo = new RaycastHit { collider = c, point = p, distance = t, normal = (p - c.transform.position).normalized };
+                hitInfo = new RaycastHit { collider = c, distance = t, normal = (p - c.transform.position).normalized };
             }
             return hitInfo.collider != null;
         }
