@@ -72,7 +72,7 @@ namespace MelonLoader
             var table = new TomlTable();
             foreach (KeyValuePair<string, Func<TomlValue>> e in _entries) table.PutValue(e.Key, e.Value());
             doc.PutValue(_id, table);
-            Directory.CreateDirectory("UserData");
+            Directory.CreateDirectory(Path.GetDirectoryName(MelonPreferences.FilePath));
             File.WriteAllText(MelonPreferences.FilePath, doc.SerializedValue);
         }
     }
