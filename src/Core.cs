@@ -113,7 +113,9 @@ namespace Telekinesis
             if (!_enabled.Value) return;
             FindPlayer();
             if (_inputs == null) return;
-            // Player colliders are looked up again every frame until at least one has been found.
+            // Destroyed player colliders, as after a level load, are dropped. The colliders are then
+            // looked up again every frame until at least one has been found.
+            _playerCols.RemoveAll(c => c == null);
             if (_playerCols.Count == 0) CachePlayerCols();
 
             HVRController lc = _inputs.LeftController;
@@ -272,9 +274,10 @@ namespace Telekinesis
                 mat.color = c;
                 yield return null;
             }
-            // The sphere is destroyed after the fade unless it is already gone. The material is
-            // left as it is.
+            // The sphere is destroyed after the fade unless it is already gone, and its material
+            // with it.
             if (go != null) UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(mat);
         }
 
         private void UpdateCrouch(bool holding)
@@ -822,6 +825,7 @@ namespace Telekinesis
             }
             if (_throwReady) Mci.Play("tele_throw");
             Write("launch " + (left ? "left" : "right") + " force=" + force);
+            Restore(state);
             Clear(state);
         }
 

@@ -44,7 +44,8 @@ namespace Telekinesis
             // Closing first lets an alias be reused; when nothing is open under it, the failure is
             // ignored apart from LastError.
             Send("close " + alias);
-            int r = Send($"open \"{path}\" type waveaudio alias {alias}");
+            // The mpegvideo type plays .wav files too, and unlike waveaudio it takes setaudio.
+            int r = Send($"open \"{path}\" type mpegvideo alias {alias}");
             if (r != 0) return false;
             // MCI volume is 0-1000.
             float clamped = volume;

@@ -33,7 +33,7 @@ int mciSendStringA(const char *cmd, char *ret, int retSize, void *callback)
 {
     char alias[64], path[1024];
     int volume, end = -1, len = (int)strlen(cmd), i;
-    if (sscanf(cmd, "open \"%1023[^\"]\" type waveaudio alias %63s%n", path, alias, &end) == 2 && end == len) {
+    if (sscanf(cmd, "open \"%1023[^\"]\" type mpegvideo alias %63s%n", path, alias, &end) == 2 && end == len) {
         if (!is_wave(path)) return ERR_FILE;
         i = find(alias);
         for (int j = 0; i < 0 && j < SLOTS; j++)

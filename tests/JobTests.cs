@@ -104,6 +104,8 @@ namespace Telekinesis.Tests
             Assert.Contains("launch left force=30", Log);
             Vector3 expected = new Vector3(0f, -0.07f, 1f).normalized * 30f + Vector3.up * 2f;
             Assert.All(Parts("A"), r => Assert.True(Vector3.Distance(r.velocity, expected) < 0.01f));
+            Collider chest = GameObject.Find("PlayerUpperChest").GetComponent<Collider>();
+            Assert.All(Enemy("A").GetComponentsInChildren<Collider>(), c => Assert.False(Physics.GetIgnoreCollision(c, chest)));
             Run("wait 10");
             string slam = Log.Split('\n').Single(l => l.Contains("slam"));
             int dmg = int.Parse(slam.Substring(slam.IndexOf("slam A dmg=") + 11));
