@@ -285,19 +285,18 @@ namespace Telekinesis
             if (_inputs == null) return;
             try
             {
-                HexaBodyInputsBase h = (HexaBodyInputsBase)_inputs;
                 // CanCrouch is saved once, when the first hand starts holding, and restored only
                 // when neither hand holds. OnApplicationQuit restores it too if a hold is still
                 // active then.
                 if (holding && !_crouchOff)
                 {
-                    _canCrouchSaved = h.CanCrouch;
-                    h.CanCrouch = false;
+                    _canCrouchSaved = _inputs.CanCrouch;
+                    _inputs.CanCrouch = false;
                     _crouchOff = true;
                 }
                 else if (!holding && _crouchOff)
                 {
-                    h.CanCrouch = _canCrouchSaved;
+                    _inputs.CanCrouch = _canCrouchSaved;
                     _crouchOff = false;
                 }
             }
@@ -574,7 +573,7 @@ namespace Telekinesis
             StickHealth[] arr;
             try
             {
-                arr = (StickHealth[])UnityEngine.Object.FindObjectsOfType<StickHealth>();
+                arr = UnityEngine.Object.FindObjectsOfType<StickHealth>();
             }
             catch
             {

@@ -79,13 +79,9 @@ namespace Il2CppHurricaneVR.Framework.Core.HandPoser.Data
 
 namespace Il2CppHexabodyVR.PlayerController
 {
-    public class HexaBodyInputsBase : MonoBehaviour
+    public class HVRHexaBodyInputs : MonoBehaviour
     {
         public bool CanCrouch = true;
-    }
-
-    public class HVRHexaBodyInputs : HexaBodyInputsBase
-    {
         public HVRController LeftController;
         public HVRController RightController;
     }
