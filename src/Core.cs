@@ -582,7 +582,7 @@ namespace Telekinesis
             if (arr == null) return null;
             // The reach is the Range setting, but never less than 4 m. Targets nearer than 0.5 m
             // or more than 45° off the aim are skipped.
-            float cone = Mathf.Max(4f, _range.Value);
+            float reach = Mathf.Max(4f, _range.Value);
             StickHealth best = null;
             float bestScore = float.MaxValue;
             for (int i = 0; i < arr.Length; i++)
@@ -594,7 +594,7 @@ namespace Telekinesis
                 Vector3 c = h.upperChest != null ? h.upperChest.transform.position : h.transform.position;
                 Vector3 to = c - origin;
                 float d = to.magnitude;
-                if (d < 0.5f || d > cone) continue;
+                if (d < 0.5f || d > reach) continue;
                 float ang = Vector3.Angle(dir, to);
                 if (ang > 45f) continue;
                 // Angle weighs double, counting each degree like 2 m. So 3° at 12 m scores 18 and
