@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Telekinesis.Tests
 {
-    // The rules and error paths the jobs rest on.
+    // The rules and error paths the features rest on.
     public class RuleTests : ModTest
     {
         [Fact]

@@ -7,8 +7,8 @@ using Object = UnityEngine.Object;
 
 namespace Telekinesis.Tests
 {
-    // One test for each job the mod sets out to do.
-    public class JobTests : ModTest
+    // One test for each thing the mod does.
+    public class FeatureTests : ModTest
     {
         [Fact]
         public void Load_SavesDefaultSettingsAndLogsInit()
